@@ -70,11 +70,101 @@ namespace TokenVaultApi
                 return new { r = 0, userCount = users.Count, users };
             });
 
+            MapSigned(app, "/user/get", (form, owner) =>
+            {
+                UserRecord user = Users.Find(u => u.uid == Int(form["uid"]));
+                return user == null ? Fail("user is not exist") : new { r = 0, user, user.email };
+            });
+
+            MapSigned(app, "/user/add", (form, owner) =>
+            {
+                JsonNode data = Json(form, "data");
+                UserRecord user = new UserRecord { username = Text(data["username"]), password = Text(data["password"]), name = Text(data["name"]), email = Text(data["email"]) ?? "", enabled = 1 };
+                if (string.IsNullOrEmpty(user.username) || string.IsNullOrEmpty(user.password) || string.IsNullOrEmpty(user.name))
+                {
+                    return Fail("username, password and name are required");
+                }
+                if (Users.Exists(u => u.username == user.username))
+                {
+                    return Fail("username " + user.username + " is taken");
+                }
+                user.uid = NextId("user");
+                Users.Add(user);
+                return new { r = 0, m = "", user.uid };
+            });
+
+            MapSigned(app, "/user/mod", (form, owner) =>
+            {
+                JsonNode data = Json(form, "data");
+                UserRecord user = Users.Find(u => u.uid == Int(data["uid"]));
+                string username = Text(data["username"]);
+                if (user == null)
+                {
+                    return Fail("user is not exist");
+                }
+                if (username != null && Users.Exists(u => u.username == username && u.uid != user.uid))
+                {
+                    return Fail("username " + username + " is taken");
+                }
+                user.username = username ?? user.username;
+                user.name = Text(data["name"]) ?? user.name;
+                user.enabled = data["enabled"] == null ? user.enabled : Int(data["enabled"]);
+                return new { r = 0, m = "" };
+            });
+
+            MapSigned(app, "/user/changepassword", (form, owner) =>
+            {
+                if (owner.password != form["oldpwd"].ToString())
+                {
+                    return Fail("old password is wrong");
+                }
+                return ChangePassword(owner, form["newpwd"]);
+            });
+
+            MapSigned(app, "/admin/changepassword", (form, owner) => ChangePassword(owner, form["newpwd"]));
+
+            MapSigned(app, "/admin/add", (form, owner) =>
+            {
+                foreach (JsonNode item in Json(form, "user").AsArray())
+                {
+                    int uid = Int(item["uid"]);
+                    if (!Users.Exists(u => u.uid == uid))
+                    {
+                        return Fail("user " + uid + " is not exist");
+                    }
+                    Admins.RemoveAll(a => a.uid == uid);
+                    Admins.Add(new AdminRecord { uid = uid, name = Text(item["name"]), enabled = Int(item["enabled"]), permissions = item["permissions"].AsArray().Select(Int).ToArray() });
+                }
+                return new { r = 0, m = "" };
+            });
+
+            MapSigned(app, "/admin/mod", (form, owner) =>
+            {
+                JsonNode data = Json(form, "data");
+                AdminRecord admin = Admins.Find(a => a.uid == Int(data["uid"]));
+                if (admin == null)
+                {
+                    return Fail("admin is not exist");
+                }
+                admin.enabled = Int(data["isAdmin"]);
+                return new { r = 0, m = "" };
+            });
+
             MapSigned(app, "/admin/list", (form, owner) =>
             {
                 var users = Admins.Select(a => new { a.uid, Users.Find(u => u.uid == a.uid).username, a.name, a.enabled }).ToList();
                 return new { r = 0, userCount = users.Count, users };
             });
+        }
+
+        static object ChangePassword(UserRecord user, string password)
+        {
+            if (string.IsNullOrEmpty(password))
+            {
+                return Fail("new password is empty");
+            }
+            user.password = password;
+            return new { r = 0, m = "" };
         }
 
         static bool IsAdmin(int uid)

@@ -68,6 +68,16 @@ namespace backstage.Tests
             return (await SignIn()).client;
         }
 
+        /// <summary>
+        /// Creates a user through the site and gives back its uid, read from the user list.
+        /// </summary>
+        public static async Task<int> NewUser(HttpClient admin, string username, string password = "pw1")
+        {
+            await admin.PostAsync("/User/CreateUser", Form("username", username, "name", "n" + username, "password", password, "email", username + "@example.com"));
+            string list = await Page(admin, "/User/ListUsers");
+            return int.Parse(Regex.Match(list, "/User/GetUser/(\\d+)\">" + username + "<").Groups[1].Value);
+        }
+
         public static FormUrlEncodedContent Form(params string[] pairs)
         {
             return new FormUrlEncodedContent(pairs.Chunk(2).Select(p => new KeyValuePair<string, string>(p[0], p[1])));
