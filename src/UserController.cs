@@ -1089,7 +1089,7 @@ namespace backstage.Controllers
                 address = "Taiwan",
                 country_id = "123",
                 postcode = "null",
-                phone = "null",
+                phone = department.phone,
                 enabled = "1",
                 is_production = 1,
             };

@@ -37,6 +37,7 @@ namespace TokenVaultApi
             MapUsers(app);
             MapMerchants(app);
             MapVaults(app);
+            MapLicence(app);
             return app;
         }
 

@@ -78,6 +78,24 @@ namespace backstage.Tests
             return int.Parse(Regex.Match(list, "/User/GetUser/(\\d+)\">" + username + "<").Groups[1].Value);
         }
 
+        /// <summary>
+        /// Creates a department through the site and gives back its id, read from the list.
+        /// </summary>
+        public static async Task<int> NewDepartment(HttpClient admin, string name)
+        {
+            await admin.PostAsync("/User/CreateDepartment", Form("name", name, "phone", "02-1234"));
+            string list = await Page(admin, "/User/ListDepartments");
+            return int.Parse(Regex.Match(list, "/User/GetDepartment/(\\d+)\">" + name + "<").Groups[1].Value);
+        }
+
+        /// <summary>
+        /// One of the dashboard's counts: departmentCount, vaultCount or totalEntry.
+        /// </summary>
+        public static async Task<int> Dashboard(HttpClient client, string count)
+        {
+            return int.Parse(Regex.Match(await Page(client, "/"), "id=\"" + count + "\">(\\d+)<").Groups[1].Value);
+        }
+
         public static FormUrlEncodedContent Form(params string[] pairs)
         {
             return new FormUrlEncodedContent(pairs.Chunk(2).Select(p => new KeyValuePair<string, string>(p[0], p[1])));
