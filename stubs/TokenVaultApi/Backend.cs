@@ -38,6 +38,7 @@ namespace TokenVaultApi
             MapMerchants(app);
             MapVaults(app);
             MapLicence(app);
+            MapKeys(app);
             return app;
         }
 
