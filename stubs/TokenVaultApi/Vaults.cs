@@ -40,6 +40,72 @@ namespace TokenVaultApi
                 return new { r = 0, count = Vaults.Count(v => v.enabled == 1) };
             });
 
+            MapSigned(app, "/tsp/merchant/vault/add", (form, owner) =>
+            {
+                JsonNode data = Json(form, "data");
+                VaultRecord vault = new VaultRecord { name = Text(data["name"]), desc = Text(data["desc"]) ?? "", merchant_id = Int(data["merchant_id"]), type = 1, enabled = 1 };
+                if (string.IsNullOrEmpty(vault.name) || !Merchants.Exists(m => m.merchant_id == vault.merchant_id))
+                {
+                    return Fail("vault name is empty or the merchant is not exist");
+                }
+                if (Vaults.Exists(v => v.merchant_id == vault.merchant_id && v.name == vault.name))
+                {
+                    return Fail("vault name " + vault.name + " is taken");
+                }
+                vault.vault_id = NextId("vault");
+                vault.created = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                Vaults.Add(vault);
+                return new { r = 0, m = "", vault.vault_id };
+            });
+
+            Map(app, "/v2/vault", form =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["id"]) && v.merchant_id == Int(form["Merchant_id"]));
+                if (vault == null)
+                {
+                    return Fail("vault is not of this merchant");
+                }
+                JsonNode data = Json(form, "data");
+                switch (form["info"].ToString())
+                {
+                    case "INFO":
+                        vault.name = Text(data["name"]) ?? vault.name;
+                        vault.desc = Text(data["desc"]) ?? vault.desc;
+                        vault.type = data["type"] == null ? vault.type : Int(data["type"]);
+                        vault.enabled = data["enabled"] == null ? vault.enabled : Int(data["enabled"]);
+                        return new { r = 0, m = "" };
+                    default:
+                        return Fail("unknown info");
+                }
+            });
+
+            Map(app, "/v2/vault/entry/backup", form =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["vault_id"]) && v.merchant_id == Int(form["merchant_id"]));
+                return vault == null ? Fail("vault is not of this merchant") : new { r = 0, d = vault.entries };
+            });
+
+            Map(app, "/v2/vault/entry/restitute", form =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["vault_id"]) && v.merchant_id == Int(form["merchant_id"]));
+                if (vault == null)
+                {
+                    return Fail("vault is not of this merchant");
+                }
+                List<string> error = new List<string>();
+                foreach (JsonNode entry in Json(form, "data").AsArray())
+                {
+                    string token = (entry as JsonObject)?["token"] is JsonValue value && value.TryGetValue(out string text) ? text : null;
+                    if (string.IsNullOrEmpty(token) || vault.entries.Exists(e => Text(e["token"]) == token))
+                    {
+                        error.Add("entry not restored, its token is empty or already in the vault: " + entry?.ToJsonString());
+                        continue;
+                    }
+                    vault.entries.Add((JsonObject)entry.DeepClone());
+                }
+                return new { r = 0, error };
+            });
+
             Map(app, "/v2/vault/get", form =>
             {
                 int merchantId = Int(form["Merchant_id"]);

@@ -89,6 +89,21 @@ namespace backstage.Tests
         }
 
         /// <summary>
+        /// Creates a token vault in the department and gives back its id, read from the rows
+        /// that ListTokenVaultAjax returns.
+        /// </summary>
+        public static async Task<int> NewVault(HttpClient admin, int merchantId, string name)
+        {
+            await admin.PostAsync("/TokenVault/CreateTokenVault", Form("name", name, "desc", "d", "merchant_id", merchantId.ToString()));
+            return int.Parse(Regex.Match(await Rows(admin, merchantId), "data-vaultid=\"(\\d+)\" >" + name + "<").Groups[1].Value);
+        }
+
+        public static async Task<string> Rows(HttpClient admin, int merchantId)
+        {
+            return await Text(await admin.PostAsync("/TokenVault/ListTokenVaultAjax", Form("merchantId", merchantId.ToString())));
+        }
+
+        /// <summary>
         /// One of the dashboard's counts: departmentCount, vaultCount or totalEntry.
         /// </summary>
         public static async Task<int> Dashboard(HttpClient client, string count)
