@@ -123,7 +123,7 @@ namespace backstage.Controllers
                 else
                 {
                     TempData["IsSuccess"] = false;
-                    TempData["msg"] = tsp;
+                    TempData["msg"] = tsp.m;
                     return RedirectToAction(nameof(List));
                 }
             }

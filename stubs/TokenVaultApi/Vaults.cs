@@ -19,6 +19,17 @@ namespace TokenVaultApi
         public List<JsonObject> entries { get; } = new List<JsonObject>();
         [JsonIgnore]
         public List<AccessRecord> access { get; } = new List<AccessRecord>();
+        [JsonIgnore]
+        public List<FieldRecord> fields { get; } = new List<FieldRecord>();
+    }
+
+    public class FieldRecord
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public string desc { get; set; }
+        public string format_exp { get; set; }
+        public int enabled { get; set; }
     }
 
     public class AccessRecord
@@ -32,6 +43,39 @@ namespace TokenVaultApi
     public static partial class Backend
     {
         static readonly List<VaultRecord> Vaults = new List<VaultRecord>();
+
+        /// <summary>
+        /// Runs each item of the JSON array on its own: r is 0, with failInfo listing the
+        /// message of each item that failed, or no failInfo when all passed.
+        /// </summary>
+        static object Batch(JsonNode data, Func<JsonNode, string> change)
+        {
+            List<string> failInfo = data.AsArray().Select(change).Where(m => m != null).ToList();
+            return failInfo.Count == 0 ? new { r = 0 } : new { r = 0, failInfo };
+        }
+
+        /// <summary>
+        /// A flag that may come as true/false, as a number or as a string.
+        /// </summary>
+        static int Flag(JsonNode node)
+        {
+            return node is JsonValue value && value.TryGetValue(out bool flag) ? (flag ? 1 : 0) : Int(node);
+        }
+
+        static string ChangeField(VaultRecord vault, JsonNode item)
+        {
+            if (Text(item["act"]) == "DEL")
+            {
+                return vault.fields.RemoveAll(f => f.id == Int(item["id"])) == 0 ? "field " + item["id"] + " is not exist" : null;
+            }
+            string name = Text(item["name"]);
+            if (string.IsNullOrEmpty(name) || vault.fields.Exists(f => f.name == name))
+            {
+                return "field name " + name + " is empty or taken";
+            }
+            vault.fields.Add(new FieldRecord { id = NextId("field"), name = name, desc = Text(item["desc"]), format_exp = Text(item["format_exp"]), enabled = Flag(item["enabled"]) });
+            return null;
+        }
 
         static void MapVaults(WebApplication app)
         {
@@ -74,6 +118,8 @@ namespace TokenVaultApi
                         vault.type = data["type"] == null ? vault.type : Int(data["type"]);
                         vault.enabled = data["enabled"] == null ? vault.enabled : Int(data["enabled"]);
                         return new { r = 0, m = "" };
+                    case "FIELDS":
+                        return Batch(data, item => ChangeField(vault, item));
                     default:
                         return Fail("unknown info");
                 }
@@ -106,6 +152,41 @@ namespace TokenVaultApi
                 return new { r = 0, error };
             });
 
+            MapSigned(app, "/merchant/vault/access/get", (form, owner) =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["vault_id"]) && v.merchant_id == Int(form["merchant_id"]));
+                return vault == null ? Fail("vault is not of this merchant") : new { r = 0, data = vault.access };
+            });
+
+            MapSigned(app, "/merchant/vault/access", (form, owner) =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["vault_id"]) && v.merchant_id == Int(form["merchant_id"]));
+                int uid = Int(form["user_id"]);
+                if (vault == null || !Users.Exists(u => u.uid == uid))
+                {
+                    return FailInfo("vault or user " + uid + " is not exist");
+                }
+                if (vault.access.Exists(a => a.user_id == uid))
+                {
+                    return FailInfo("user " + uid + " already has access to this vault");
+                }
+                vault.access.Add(new AccessRecord { id = NextId("access"), user_id = uid, access_code = Int(form["access_code"]), enabled = 1 });
+                return new { r = 0, m = "" };
+            });
+
+            MapSigned(app, "/merchant/vault/access", (form, owner) =>
+            {
+                VaultRecord vault = Vaults.Find(v => v.vault_id == Int(form["vault_id"]) && v.merchant_id == Int(form["merchant_id"]));
+                AccessRecord access = vault?.access.Find(a => a.id == Int(form["id"]));
+                if (access == null)
+                {
+                    return FailInfo("access record " + form["id"] + " is not exist");
+                }
+                access.access_code = Int(form["access_code"]);
+                access.enabled = Int(form["enabled"]);
+                return new { r = 0, m = "" };
+            }, "PUT");
+
             Map(app, "/v2/vault/get", form =>
             {
                 int merchantId = Int(form["Merchant_id"]);
@@ -122,6 +203,8 @@ namespace TokenVaultApi
                 {
                     case "INFO":
                         return new { r = 0, info = new[] { vault } };
+                    case "FIELDS":
+                        return new { r = 0, vault.fields };
                     default:
                         return Fail("unknown info");
                 }
