@@ -30,6 +30,33 @@ namespace TokenVaultApi
         public string desc { get; set; }
         public string format_exp { get; set; }
         public int enabled { get; set; }
+        [JsonIgnore]
+        public List<MaskRecord> masks { get; } = new List<MaskRecord>();
+        [JsonIgnore]
+        public List<FieldUserRecord> users { get; } = new List<FieldUserRecord>();
+    }
+
+    public class MaskRecord
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public int type { get; set; }
+        public string setting { get; set; }
+        public int isunique { get; set; }
+    }
+
+    /// <summary>
+    /// A user of a field; id is the user's uid.
+    /// </summary>
+    public class FieldUserRecord
+    {
+        public int id { get; set; }
+        public int allow_decrypt { get; set; }
+        public int allow_new { get; set; }
+        public int allow_update { get; set; }
+        public int allow_del { get; set; }
+        public List<int> masks { get; set; }
+        public int default_mask_id { get; set; }
     }
 
     public class AccessRecord
@@ -60,6 +87,77 @@ namespace TokenVaultApi
         static int Flag(JsonNode node)
         {
             return node is JsonValue value && value.TryGetValue(out bool flag) ? (flag ? 1 : 0) : Int(node);
+        }
+
+        static string ChangeMask(VaultRecord vault, JsonNode item)
+        {
+            if (Text(item["act"]) == "DEL")
+            {
+                int id = Int(item["id"]);
+                FieldRecord owner = vault.fields.Find(f => f.masks.Exists(m => m.id == id));
+                if (owner == null)
+                {
+                    return "mask " + id + " is not exist";
+                }
+                owner.masks.RemoveAll(m => m.id == id);
+                owner.users.ForEach(u => u.masks.Remove(id));
+                return null;
+            }
+            FieldRecord field = vault.fields.Find(f => f.id == Int(item["field_id"]));
+            MaskRecord mask = Text(item["act"]) == "MOD" ? field?.masks.Find(m => m.id == Int(item["mask_id"])) : new MaskRecord();
+            string name = Text(item["name"]);
+            if (mask == null)
+            {
+                return "field " + item["field_id"] + " or its mask " + item["mask_id"] + " is not exist";
+            }
+            if (string.IsNullOrEmpty(name) || field.masks.Exists(m => m.name == name && m != mask))
+            {
+                return "mask name " + name + " is empty or taken";
+            }
+            mask.name = name;
+            mask.type = Int(item["type"]);
+            mask.setting = Text(item["setting"]);
+            mask.isunique = Int(item["isunique"]);
+            if (mask.id == 0)
+            {
+                mask.id = NextId("mask");
+                field.masks.Add(mask);
+            }
+            return null;
+        }
+
+        static string ChangeFieldUser(VaultRecord vault, JsonNode item)
+        {
+            FieldRecord field = vault.fields.Find(f => f.id == Int(item["field_id"]));
+            int uid = Int(item["user_id"]);
+            if (field == null || !Users.Exists(u => u.uid == uid))
+            {
+                return "field " + item["field_id"] + " or user " + uid + " is not exist";
+            }
+            if (Text(item["act"]) == "DEL")
+            {
+                return field.users.RemoveAll(u => u.id == uid) == 0 ? "user " + uid + " is not in field " + field.id : null;
+            }
+            List<int> masks = item["allow_masks"].AsArray().Select(Int).ToList();
+            if (field.users.Exists(u => u.id == uid))
+            {
+                return "user " + uid + " is already in field " + field.id;
+            }
+            if (!masks.All(id => field.masks.Exists(m => m.id == id)))
+            {
+                return "a mask is not of field " + field.id;
+            }
+            field.users.Add(new FieldUserRecord
+            {
+                id = uid,
+                allow_decrypt = Int(item["allow_decrypt"]),
+                allow_new = Int(item["allow_new"]),
+                allow_update = Int(item["allow_update"]),
+                allow_del = Int(item["allow_del"]),
+                masks = masks,
+                default_mask_id = Int(item["default_mask_id"])
+            });
+            return null;
         }
 
         static string ChangeField(VaultRecord vault, JsonNode item)
@@ -120,6 +218,10 @@ namespace TokenVaultApi
                         return new { r = 0, m = "" };
                     case "FIELDS":
                         return Batch(data, item => ChangeField(vault, item));
+                    case "MASKS":
+                        return Batch(data, item => ChangeMask(vault, item));
+                    case "USERS":
+                        return Batch(data, item => ChangeFieldUser(vault, item));
                     default:
                         return Fail("unknown info");
                 }
@@ -205,6 +307,10 @@ namespace TokenVaultApi
                         return new { r = 0, info = new[] { vault } };
                     case "FIELDS":
                         return new { r = 0, vault.fields };
+                    case "MASKS":
+                        return new { r = 0, fields = vault.fields.Select(f => new { f.id, f.name, f.masks }) };
+                    case "USERS":
+                        return new { r = 0, fields = vault.fields.Select(f => new { f.id, f.name, f.users }) };
                     default:
                         return Fail("unknown info");
                 }
