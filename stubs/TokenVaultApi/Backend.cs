@@ -2,7 +2,6 @@
 // contract in shared/backend-api.md): a small ASP.NET Core app that keeps all state in memory.
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 
 namespace TokenVaultApi
 {
