@@ -221,7 +221,8 @@ namespace TokenVaultApi
                     case "MASKS":
                         return Batch(data, item => ChangeMask(vault, item));
                     case "USERS":
-                        return Batch(data, item => ChangeFieldUser(vault, item));
+                        List<string> failInfo = data.AsArray().Select(item => ChangeFieldUser(vault, item)).Where(m => m != null).ToList();
+                        return failInfo.Count == 0 ? new { r = 0 } : new { r = Failed, m = string.Join(", ", failInfo), failInfo };
                     default:
                         return Fail("unknown info");
                 }

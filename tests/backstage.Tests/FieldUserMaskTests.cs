@@ -76,19 +76,27 @@ namespace backstage.Tests
             string masks = await Page(admin, "/TokenVault/ListMasks?" + query);
             string m1 = MaskId(masks, "m1"), m2 = MaskId(masks, "m2");
             int uid = await NewUser(admin, Unique("u"));
-            Assert.Contains("<option value=\"" + uid + "\">", await Page(admin, "/TokenVault/ListUsers?" + query));
+            string option = "<option value=\"" + uid + "\">" + uid + "_n";
+            Assert.Contains(option, await Page(admin, "/TokenVault/ListUsers?" + query));
 
-            JsonElement added = await Ajax(admin, "/TokenVault/AddUsers", Concat(ids, new[] { "id", uid.ToString(), "allow_decrypt", "1", "allow_new", "0", "allow_update", "1", "allow_del", "0", "allow_masks", m1 + "," + m2, "default_mask_id", m2 }));
+            string[] user = Concat(ids, new[] { "id", uid.ToString(), "allow_decrypt", "1", "allow_new", "0", "allow_update", "1", "allow_del", "0", "allow_masks", m1 + "," + m2, "default_mask_id", m2 });
+            JsonElement added = await Ajax(admin, "/TokenVault/AddUsers", user);
             Assert.True(added.GetProperty("isSuccess").GetBoolean());
+            JsonElement again = await Ajax(admin, "/TokenVault/AddUsers", user);
+            Assert.False(again.GetProperty("isSuccess").GetBoolean());
+            Assert.Contains("user " + uid + " is already in field " + ids[5], again.GetProperty("message").GetString());
             string page = await Page(admin, "/TokenVault/ListUsers?" + query);
             Assert.Matches("<tr id=\"field-user-" + uid + "\">\\s*<td>" + uid + "</td>\\s*<td>1</td>\\s*<td>0</td>\\s*<td>1</td>\\s*<td>0</td>\\s*<td>\\[" + m1 + ", " + m2 + "\\]</td>", page);
             Assert.Contains("[" + m1 + "] - m1 - {\"mask\":42,\"size_init\":0,\"size_end\":4}<br/>, [" + m2 + "] - m2 -", page);
-            Assert.DoesNotContain("<option value=\"" + uid + "\">", page);
+            Assert.DoesNotContain(option, page);
 
             string body = "{\"Merchant_id\":" + ids[1] + ",\"vault_id\":" + ids[3] + ",\"field_id\":" + ids[5] + ",\"user_id\":" + uid + "}";
             HttpResponseMessage removed = await admin.PostAsync("/TokenVault/DelUsers", new StringContent(body, Encoding.UTF8, "application/json"));
             Assert.Contains("\"isSuccess\":true", await removed.Content.ReadAsStringAsync());
             Assert.DoesNotContain("id=\"field-user-" + uid + "\"", await Page(admin, "/TokenVault/ListUsers?" + query));
+            string refused = await (await admin.PostAsync("/TokenVault/DelUsers", new StringContent(body, Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
+            Assert.Contains("\"isSuccess\":false", refused);
+            Assert.Contains("user " + uid + " is not in field " + ids[5], refused);
         }
 
         [Fact]
