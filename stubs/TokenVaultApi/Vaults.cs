@@ -72,12 +72,20 @@ namespace TokenVaultApi
         static readonly List<VaultRecord> Vaults = new List<VaultRecord>();
 
         /// <summary>
-        /// Runs each item of the JSON array on its own: r is 0, with failInfo listing the
-        /// message of each item that failed, or no failInfo when all passed.
+        /// Runs each item of the JSON array on its own and gives back the message of each that failed.
+        /// </summary>
+        static List<string> Failures(JsonNode data, Func<JsonNode, string> change)
+        {
+            return data.AsArray().Select(change).Where(m => m != null).ToList();
+        }
+
+        /// <summary>
+        /// Runs the items as Failures does: r is 0, with failInfo listing the message of each item
+        /// that failed, or no failInfo when all passed.
         /// </summary>
         static object Batch(JsonNode data, Func<JsonNode, string> change)
         {
-            List<string> failInfo = data.AsArray().Select(change).Where(m => m != null).ToList();
+            List<string> failInfo = Failures(data, change);
             return failInfo.Count == 0 ? new { r = 0 } : new { r = 0, failInfo };
         }
 
@@ -221,7 +229,7 @@ namespace TokenVaultApi
                     case "MASKS":
                         return Batch(data, item => ChangeMask(vault, item));
                     case "USERS":
-                        List<string> failInfo = data.AsArray().Select(item => ChangeFieldUser(vault, item)).Where(m => m != null).ToList();
+                        List<string> failInfo = Failures(data, item => ChangeFieldUser(vault, item));
                         return failInfo.Count == 0 ? new { r = 0 } : new { r = Failed, m = string.Join(", ", failInfo), failInfo };
                     default:
                         return Fail("unknown info");
