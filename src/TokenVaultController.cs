@@ -457,6 +457,10 @@ namespace backstage.Controllers
                 if (Response.r == 0)
                 {
                     Field field = Response.fields.Where(f => f.id == field_id).FirstOrDefault();
+                    if (field == null)
+                    {
+                        return View();
+                    }
                     foreach (var user in field.users)
                     {
                         user.masksText = $"[{string.Join(", ", user.masks)}]";
@@ -798,6 +802,7 @@ namespace backstage.Controllers
                         }
                         result.IsSuccess = false;
                         result.Message = msg;
+                        return result;
                     }
                 }
                 else
@@ -817,6 +822,7 @@ namespace backstage.Controllers
                     }
                     result.IsSuccess = false;
                     result.Message = msg;
+                    return result;
                 }
             }
             else
@@ -851,7 +857,7 @@ namespace backstage.Controllers
              };
 
             var result4 = await _callApi.CallAPI(url, apiData1, httpMethod);
-            if (!result4.IsSuccess)
+            if (result4.IsSuccess)
             {
                 DepartmentsResponse tspResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(result4.Data.ToString());
                 if(tspResponse.r != 0)
@@ -958,8 +964,10 @@ namespace backstage.Controllers
                     { "data", JsonConvert.SerializeObject(ma) }
                 };
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                result.IsSuccess = false;
+                result.Message = ex.Message + ex.InnerException?.Message;
                 return result;
 
             }
@@ -1105,6 +1113,7 @@ namespace backstage.Controllers
 
 
 
+        [Authorize(Policy = "AdminOnly")]
         [HttpGet]
         public async Task<IActionResult> ListMasks(int Merchant_id, int vault_id, int field_id)
         {
@@ -1234,7 +1243,7 @@ namespace backstage.Controllers
                     else
                     {
                         TempData["IsSuccess"] = false;
-                        TempData["msg"] = result1.Message;
+                        TempData["msg"] = Response.m;
                         return RedirectToAction("ListFields", queryString);
                     }
                 }

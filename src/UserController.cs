@@ -188,6 +188,7 @@ namespace backstage.Controllers
                             catch (Exception ex)
                             {
                                 logger.Trace(ex.Message + ex.InnerException?.Message);
+                                currentTry++;
                                 continue;
                             }
                         }
@@ -202,7 +203,7 @@ namespace backstage.Controllers
                         // show api error msg
                         TempData["IsSuccess"] = false;
                         TempData["msg"] = resultData.m;
-                        return View(res.Message);
+                        return View(user);
                     }
 
                     logger.Debug(res.Message);
@@ -477,7 +478,7 @@ namespace backstage.Controllers
                         }
                         TempData["IsSuccess"] = false;
                         TempData["msg"] = temp;
-                        return RedirectToAction(returnUrl);
+                        return RedirectToReturnUrl(returnUrl);
                     }
                 }
                 catch (Exception e)
@@ -520,7 +521,7 @@ namespace backstage.Controllers
         public async Task<IActionResult> ChangePassword(Models.Users.User user, string returnUrl)
         {
             var url = _config["IP"] + "/admin/changepassword";
-            if (string.IsNullOrEmpty(user.password))
+            if (string.IsNullOrEmpty(user.newPassword))
             {
                 string temp;
                 switch (_currentLanguage)
@@ -536,7 +537,12 @@ namespace backstage.Controllers
                         temp = "不能為空";
                         break;
                 }
-                ModelState.AddModelError("Password", temp);
+                ModelState.AddModelError("newPassword", temp);
+            }
+            if (!ModelState.IsValid)
+            {
+                ViewBag.returnUrl = returnUrl;
+                return View(user);
             }
 
             var httpMethod = HttpMethod.Post;
@@ -644,6 +650,10 @@ namespace backstage.Controllers
                         break;
                 }
                 ModelState.AddModelError("username", _localizer["username"] + temp);
+            }
+            if (!ModelState.IsValid)
+            {
+                return View(user);
             }
 
 
@@ -1021,6 +1031,11 @@ namespace backstage.Controllers
                 ModelState.AddModelError("name", temp);
             }
 
+            if (!ModelState.IsValid)
+            {
+                return View(department);
+            }
+
             if (string.IsNullOrEmpty(department.phone))
             {
                 department.phone = "null";
@@ -1075,6 +1090,11 @@ namespace backstage.Controllers
                 ModelState.AddModelError("name", temp);
             }
 
+            if (!ModelState.IsValid)
+            {
+                return View("GetDepartment", department);
+            }
+
             if (string.IsNullOrEmpty(department.phone))
             {
                 department.phone = "null";
@@ -1085,10 +1105,10 @@ namespace backstage.Controllers
             var oldTeam = new
             {
                 department.name,
-                name_en = "null",
-                address = "Taiwan",
-                country_id = "123",
-                postcode = "null",
+                department.name_en,
+                department.address,
+                department.country_id,
+                department.postcode,
                 phone = department.phone,
                 enabled = "1",
                 is_production = 1,

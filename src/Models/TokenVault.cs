@@ -73,6 +73,7 @@ namespace backstage.Models.TokenVault
     public class FieldsResponse
     {
         public int r { get; set; }
+        public string m { get; set; }
         public List<Field> fields { get; set; }
         public List<string> failInfo { get; set; }
     }

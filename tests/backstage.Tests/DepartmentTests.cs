@@ -35,10 +35,14 @@ namespace backstage.Tests
             int id = await NewDepartment(admin, name);
             Assert.Contains("value=\"" + name + "\"", await Page(admin, "/User/GetDepartment/" + id));
             string renamed = Unique("e");
-            await admin.PostAsync("/User/EditDepartment", Form("merchant_id", id.ToString(), "name", renamed, "phone", "03-9876"));
+            await admin.PostAsync("/User/EditDepartment", Form("merchant_id", id.ToString(), "name", renamed, "phone", "03-9876", "address", "Main St 1"));
             string list = await Page(admin, "/User/ListDepartments");
             Assert.Contains(">" + renamed + "</a></td>\n            <td>03-9876<", list);
             Assert.DoesNotContain(">" + name + "<", list);
+            Assert.Contains("value=\"Main St 1\"", await Page(admin, "/User/GetDepartment/" + id));
+
+            string empty = await Text(await admin.PostAsync("/User/EditDepartment", Form("merchant_id", id.ToString(), "name", "", "phone", "1")));
+            Assert.Contains("部門名稱不能為空", empty);
         }
 
         [Fact]
@@ -69,7 +73,7 @@ namespace backstage.Tests
             HttpClient admin = await _site.Admin();
             string empty = await Text(await admin.PostAsync("/User/CreateDepartment", Form("name", "", "phone", "1")));
             Assert.Contains("部門名稱不能為空", empty);
-            Assert.Contains("merchant name is empty", empty);
+            Assert.DoesNotContain("merchant name is empty", empty);
 
             string name = Unique("d");
             await NewDepartment(admin, name);

@@ -118,6 +118,15 @@ namespace backstage.Tests
             Assert.Equal("所有欄位必填", missing.GetProperty("message").GetString());
             JsonElement unknown = await Ajax(admin, "/TokenVault/AddUsers", Concat(ids, new[] { "id", "99999", "allow_decrypt", "1", "allow_new", "1", "allow_update", "1", "allow_del", "1", "allow_masks", "1", "default_mask_id", "1" }));
             Assert.Equal("使用者不存在", unknown.GetProperty("message").GetString());
+
+            string uid = (await NewUser(admin, Unique("u"))).ToString();
+            string[] flags = { "id", uid, "allow_decrypt", "1", "allow_new", "1", "allow_update", "1", "allow_del", "1", "default_mask_id", "1" };
+            JsonElement noField = await Ajax(admin, "/TokenVault/AddUsers", Concat(new[] { ids[0], ids[1], ids[2], ids[3], "field_id", "99999", "allow_masks", "1" }, flags));
+            Assert.Equal("field_id不存在", noField.GetProperty("message").GetString());
+            Assert.DoesNotContain("<tr id=\"access-", await Page(admin, "/TokenVault/Permission?merchant_id=" + ids[1] + "&vault_id=" + ids[3]));
+            JsonElement noMask = await Ajax(admin, "/TokenVault/AddUsers", Concat(ids, Concat(flags, new[] { "allow_masks", "" })));
+            Assert.False(noMask.GetProperty("isSuccess").GetBoolean());
+            Assert.Contains("format", noMask.GetProperty("message").GetString());
         }
     }
 }

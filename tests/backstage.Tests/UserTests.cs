@@ -67,6 +67,8 @@ namespace backstage.Tests
             var (client, _) = await _site.SignIn(username, "old2");
             string form = await Page(client, "/User/ChangePassword?username=" + username + "&returnUrl=/");
             Assert.Contains("value=\"" + uid + "\"", form);
+            string empty = await Text(await client.PostAsync("/User/ChangePassword", Form("uid", uid.ToString(), "password", "old2", "newPassword", "", "returnUrl", "/")));
+            Assert.Matches("data-valmsg-for=\"newPassword\"[^>]*>不能為空<", empty);
             await client.PostAsync("/User/ChangePassword", Form("uid", uid.ToString(), "password", "old2", "newPassword", "new2", "returnUrl", "/"));
             Assert.True(await CanSignIn(username, "new2"));
             Assert.False(await CanSignIn(username, "old2"));
@@ -89,6 +91,8 @@ namespace backstage.Tests
             HttpResponseMessage denied = await merchant.GetAsync("/User/ListUsers");
             Assert.StartsWith("http://localhost/Home/AccessDenied", denied.Headers.Location.ToString());
             Assert.Contains("您沒有訪問此頁面的權限。", await Page(merchant, denied.Headers.Location.ToString()));
+            HttpResponseMessage masks = await merchant.GetAsync("/TokenVault/ListMasks?Merchant_id=1&vault_id=1&field_id=1");
+            Assert.StartsWith("http://localhost/Home/AccessDenied", masks.Headers.Location?.ToString());
         }
 
         [Fact]
@@ -111,6 +115,9 @@ namespace backstage.Tests
             await NewUser(admin, taken);
             HttpResponseMessage create = await admin.PostAsync("/User/CreateUser", Form("username", taken, "name", "x", "password", "x"));
             Assert.Contains("username " + taken + " is taken", await Text(create));
+            string empty = await Text(await admin.PostAsync("/User/CreateUser", Form("username", Unique("u"), "name", "", "password", "x")));
+            Assert.Contains("name不得空白", empty);
+            Assert.DoesNotContain("username, password and name are required", empty);
 
             int uid = await NewUser(admin, Unique("u"));
             HttpResponseMessage edit = await admin.PostAsync("/User/GetUser", Form("uid", uid.ToString(), "name", Unique("n"), "username", taken));
