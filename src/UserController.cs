@@ -145,13 +145,13 @@ namespace backstage.Controllers
                                     }
                                 };
                                 res = await _callApi.CallAPI(url, parameters, httpMethod);
-                                var parameter = new UserResponse();
+                                var adminResponse = new UserResponse();
                                 if (res.IsSuccess)
                                 {
-                                    parameter = JsonConvert.DeserializeObject<UserResponse>(res.Data.ToString());
-                                    if (parameter.r == 0)
+                                    adminResponse = JsonConvert.DeserializeObject<UserResponse>(res.Data.ToString());
+                                    if (adminResponse.r == 0)
                                     {
-                                        var existUser = parameter.Users.Where(t => t.username == user.username).FirstOrDefault();
+                                        var existUser = adminResponse.Users.Where(t => t.username == user.username).FirstOrDefault();
                                         if (existUser != null && existUser.enabled == 1)
                                         {
                                             role = "Admin";
@@ -170,8 +170,8 @@ namespace backstage.Controllers
                                 {
                                     new Claim("username",user.username),
                                     new Claim("token",resultData.token),
-                                    new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", role)
-                                },"Cookies");
+                                    new Claim(ClaimTypes.Role, role)
+                                }, CookieAuthenticationDefaults.AuthenticationScheme);
                             var principal = new ClaimsPrincipal(auth);
                             try
                             {
@@ -207,7 +207,7 @@ namespace backstage.Controllers
                     }
 
                     logger.Debug(res.Message);
-                    result = BadRequest(res.Message); ;
+                    result = BadRequest(res.Message);
                 }
                 catch (Exception ex)
                 {
@@ -277,15 +277,15 @@ namespace backstage.Controllers
                 }
             };
             res = await _callApi.CallAPI(url, parameters, httpMethod);
-            var parameter = new UserResponse();
+            var adminResponse = new UserResponse();
             if (res.IsSuccess)
             {
-                parameter = JsonConvert.DeserializeObject<UserResponse>(res.Data.ToString());
+                adminResponse = JsonConvert.DeserializeObject<UserResponse>(res.Data.ToString());
             }
             int adminCount = 0;
-            if (parameter.r == 0 && parameter.userCount > 0)
+            if (adminResponse.r == 0 && adminResponse.userCount > 0)
             {
-                foreach (var admin in parameter.Users)
+                foreach (var admin in adminResponse.Users)
                 {
                     if(admin.enabled ==1)
                     {
@@ -375,7 +375,7 @@ namespace backstage.Controllers
                         }
 
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         currentRetry++;
                         if (currentIndex < types.Length - 1)
@@ -825,8 +825,7 @@ namespace backstage.Controllers
                     ResultModel res2 = await _callApi.CallAPI(url, parameters, httpMethod);
                     if (res2.IsSuccess)
                     {
-                        var temp2 = _currentLanguage;
-                        switch (temp2)
+                        switch (_currentLanguage)
                         {
                             case "en":
                                 temp = "Edit success.";
@@ -878,8 +877,7 @@ namespace backstage.Controllers
 
                                         if (resultData2.r == 0)
                                         {
-                                            var temp3 = _currentLanguage;
-                                            switch (temp3)
+                                            switch (_currentLanguage)
                                             {
                                                 case "en":
                                                     temp = "Edit success.";
@@ -1102,7 +1100,7 @@ namespace backstage.Controllers
 
             var httpMethod = HttpMethod.Post;
             var token = User.FindFirstValue("token");
-            var oldTeam = new
+            var editedTeam = new
             {
                 department.name,
                 department.name_en,
@@ -1116,7 +1114,7 @@ namespace backstage.Controllers
             var parameters = new Dictionary<string, string>
                 {
                     { "token",token},
-                    { "merchant", JsonConvert.SerializeObject(oldTeam)},
+                    { "merchant", JsonConvert.SerializeObject(editedTeam)},
                     { "uid",department.merchant_id.ToString()}
                 };
             ResultModel result = await _callApi.CallAPI(url, parameters, httpMethod);
@@ -1378,7 +1376,7 @@ namespace backstage.Controllers
             url = _config["IP"] + "/admin/mod";
             httpMethod = HttpMethod.Post;
             existAdmin.enabled = isAdmin;
-            var backupAdmin = new
+            var adminData = new
             {
                 uid = existAdmin.uid,
                 enabled = "1",
@@ -1387,7 +1385,7 @@ namespace backstage.Controllers
             parameters = new Dictionary<string, string>
             {
                 { "token",token},
-                { "data", JsonConvert.SerializeObject(backupAdmin)}
+                { "data", JsonConvert.SerializeObject(adminData)}
             };
             res = await _callApi.CallAPI(url, parameters, httpMethod);
             if (res.IsSuccess)
