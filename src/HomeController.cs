@@ -123,12 +123,12 @@ namespace backstage.Controllers
                         TokenVaultResponse tokenVaultResponse = JsonConvert.DeserializeObject<TokenVaultResponse>(rm.Data.ToString());
                         if (tokenVaultResponse.r == 0 && tokenVaultResponse.info != null)
                         {
-                            foreach (TokenVault tmp in tokenVaultResponse.info)
+                            foreach (TokenVault vault in tokenVaultResponse.info)
                             {
                                 // tokenCount is converted per vault; a value that is not a whole
                                 // number throws here and aborts the page, and a sum above
                                 // int.MaxValue overflows silently.
-                                totalEntry += Convert.ToInt32(tmp.tokenCount);
+                                totalEntry += Convert.ToInt32(vault.tokenCount);
                             }
                         }
                     }

@@ -365,12 +365,12 @@ namespace backstage.Controllers
                         var list = JsonConvert.DeserializeObject<List<Key>>(response.d.ToString());
                         // Comparison is exact and case-sensitive; only the first key with this
                         // name is looked at.
-                        var result_temp = (list).Where(x => x.name == name).FirstOrDefault();
-                        if (result_temp != null)
+                        var existKey = list.Where(x => x.name == name).FirstOrDefault();
+                        if (existKey != null)
                         {
                             // A match whose id equals the given id is the key being edited, so it
                             // is not a clash; id 0 treats every match as a clash.
-                            if (result_temp.id != id)
+                            if (existKey.id != id)
                             {
                                 result.IsSuccess = false;
                                 switch (_currentLanguage)
@@ -425,7 +425,7 @@ namespace backstage.Controllers
             HttpMethod method = HttpMethod.Put;
             Dictionary<string, string> data = new Dictionary<string, string>
                 {
-                    { "id", keyId.ToString() },
+                    { "id", keyId },
                     {"active", "1" },
                 };
 
@@ -462,10 +462,10 @@ namespace backstage.Controllers
                         return result;
                     }
                 }
-                catch (System.Exception ex1)
+                catch (System.Exception ex)
                 {
                     result.IsSuccess = false;
-                    result.Message = ex1.Message + ex1.InnerException?.Message;
+                    result.Message = ex.Message + ex.InnerException?.Message;
                     return result;
                 }
             }
