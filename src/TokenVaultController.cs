@@ -50,8 +50,6 @@ namespace backstage.Controllers
         [HttpGet]
         public async Task<IActionResult> List(int merchantId)
         {
-            TokenVaultResponse tokenVaultResponse = new TokenVaultResponse();
-            string msg = string.Empty;
             ViewBag.Merchant_id = merchantId;
             
             logger.Info("merchantId="+ merchantId);
@@ -173,21 +171,21 @@ namespace backstage.Controllers
             url = _config["IP"] + "/user/list";
             httpMethod = HttpMethod.Post;
 
-            string[] usertpyes = { "all" };
-            var reqType = new { types = usertpyes };
+            string[] userTypes = { "all" };
+            var reqType = new { types = userTypes };
 
 
-            var apiData3 = new Dictionary<string, string>
+            var userListData = new Dictionary<string, string>
             {
                 { "token", token },
                 { "types", JsonConvert.SerializeObject(reqType) },
                 { "email", "1" },
                 { "phone", "1"}
             };
-            var result3 = await _callApi.CallAPI(url, apiData3, httpMethod);
-            if (result3.IsSuccess)
+            var userListResult = await _callApi.CallAPI(url, userListData, httpMethod);
+            if (userListResult.IsSuccess)
             {
-                UserResponse = JsonConvert.DeserializeObject<UserResponse>(result3.Data.ToString());
+                UserResponse = JsonConvert.DeserializeObject<UserResponse>(userListResult.Data.ToString());
             }
 
             List<User> users = new List<User>();
@@ -433,7 +431,6 @@ namespace backstage.Controllers
         [HttpGet]
         public async Task<IActionResult> ListUsers(int Merchant_id, int vault_id, int field_id)
         {
-            TokenVaultResponse tokenVaultResponse = new TokenVaultResponse();
 
 
             ViewBag.Merchant_id = Merchant_id;
@@ -472,8 +469,8 @@ namespace backstage.Controllers
                    url = _config["IP"] + "/user/list";
                    httpMethod = HttpMethod.Post;
 
-                   string[] usertpyes = { "all" };
-                   var reqType = new { types = usertpyes };
+                   string[] userTypes = { "all" };
+                   var reqType = new { types = userTypes };
 
                     
 
@@ -495,8 +492,8 @@ namespace backstage.Controllers
                             foreach (var user in UserResponse.Users)
                             {
 
-                                var a = field.users.Where(uu => uu.id == user.uid).Any();
-                                if (a == false)
+                                var inField = field.users.Where(uu => uu.id == user.uid).Any();
+                                if (inField == false)
                                 {
                                     users.Add(user);
                                 }
@@ -608,26 +605,26 @@ namespace backstage.Controllers
 
             int user_id = Convert.ToInt32(form["id"]);
 
-            string token = User.FindFirstValue("token"); ;
+            string token = User.FindFirstValue("token");
             var url = _config["IP"] + "/user/list";
             HttpMethod httpMethod = HttpMethod.Post;
 
-            string[] usertpyes = { "all" };
-            var reqType = new { types = usertpyes };
+            string[] userTypes = { "all" };
+            var reqType = new { types = userTypes };
 
 
 
-            var apiData3 = new Dictionary<string, string>
+            var userListData = new Dictionary<string, string>
             {
             { "token", token },
             { "types", JsonConvert.SerializeObject(reqType) },
             { "email", "1" },
             { "phone", "1"}
             };
-            var result3 = await _callApi.CallAPI(url, apiData3, httpMethod);
-            if (result3.IsSuccess)
+            var userListResult = await _callApi.CallAPI(url, userListData, httpMethod);
+            if (userListResult.IsSuccess)
             {
-                UserResponse UserResponse = JsonConvert.DeserializeObject<UserResponse>(result3.Data.ToString());
+                UserResponse UserResponse = JsonConvert.DeserializeObject<UserResponse>(userListResult.Data.ToString());
                 if (UserResponse.userCount > 0)
                 {
 
@@ -698,14 +695,14 @@ namespace backstage.Controllers
             //檢查merchant_id
             url = _config["IP"] + "/merchant/list";
              httpMethod = HttpMethod.Post;
-             var apiData1 = new Dictionary<string, string>
+             var merchantData = new Dictionary<string, string>
              {
                 { "token", token },
              };
-            var result5 = await _callApi.CallAPI(url, apiData1, httpMethod);
-            if (result5.IsSuccess)
+            var merchantListResult = await _callApi.CallAPI(url, merchantData, httpMethod);
+            if (merchantListResult.IsSuccess)
             {
-                DepartmentsResponse tspResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(result5.Data.ToString());
+                DepartmentsResponse tspResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(merchantListResult.Data.ToString());
                 if(tspResponse.count >0)
                 {
                     Department department = tspResponse.merchants.Where(m => m.merchant_id == merchant_id).FirstOrDefault();
@@ -772,20 +769,20 @@ namespace backstage.Controllers
             //檢查valut
             url = _config["IP"] + "/v2/vault/get";
             httpMethod = HttpMethod.Post;
-            var apiData2 = new Dictionary<string, string>
+            var fieldsData = new Dictionary<string, string>
             {
                 { "Merchant_id", merchant_id.ToString() },
                 { "id", vault_id.ToString() },
                 { "info", "FIELDS" }
             };
-            var result2 = await _callApi.CallAPI(url, apiData2, httpMethod);
-            if (result2.IsSuccess)
+            var fieldsResult = await _callApi.CallAPI(url, fieldsData, httpMethod);
+            if (fieldsResult.IsSuccess)
             {
-                FieldsResponse tspResponse = JsonConvert.DeserializeObject<FieldsResponse>(result2.Data.ToString());
+                FieldsResponse tspResponse = JsonConvert.DeserializeObject<FieldsResponse>(fieldsResult.Data.ToString());
                 if (tspResponse.fields.Count > 0)
                 {
-                    Field field1 = tspResponse.fields.Where(m => m.id == field_id).FirstOrDefault();
-                    if (field1 == null)
+                    Field field = tspResponse.fields.Where(m => m.id == field_id).FirstOrDefault();
+                    if (field == null)
                     {
                         string msg = string.Empty;
                         switch (_currentLanguage)
@@ -849,17 +846,17 @@ namespace backstage.Controllers
             //加入部門
             url = _config["IP"] + "/merchant/adduser";
             httpMethod = HttpMethod.Post;
-            var ss = new[] { new { user_id = user_id.ToString(), merchant_id = merchant_id.ToString() } };
-            apiData1 = new Dictionary<string, string>
+            var merchantUsers = new[] { new { user_id = user_id.ToString(), merchant_id = merchant_id.ToString() } };
+            merchantData = new Dictionary<string, string>
              {
                 { "token", token },
-                { "data", JsonConvert.SerializeObject(ss) }
+                { "data", JsonConvert.SerializeObject(merchantUsers) }
              };
 
-            var result4 = await _callApi.CallAPI(url, apiData1, httpMethod);
-            if (result4.IsSuccess)
+            var addUserResult = await _callApi.CallAPI(url, merchantData, httpMethod);
+            if (addUserResult.IsSuccess)
             {
-                DepartmentsResponse tspResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(result4.Data.ToString());
+                DepartmentsResponse tspResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(addUserResult.Data.ToString());
                 if(tspResponse.r != 0)
                 {
                     string msg = string.Empty;
@@ -876,7 +873,7 @@ namespace backstage.Controllers
                             break;
                     }
                     result.IsSuccess = false;
-                    result.Message = msg + result4.Data.ToString();
+                    result.Message = msg + addUserResult.Data.ToString();
                     return result;
                 }
                 
@@ -885,11 +882,9 @@ namespace backstage.Controllers
 
 
             //加入vault
-            TokenVaultResponse tokenVaultResponse = new TokenVaultResponse();
-
             url = _config["IP"] + "/merchant/vault/access";
             httpMethod = HttpMethod.Post;
-            var apiData4 = new Dictionary<string, string>
+            var accessData = new Dictionary<string, string>
             {
                 { "token", token },
                 { "vault_id", vault_id.ToString() },
@@ -897,8 +892,8 @@ namespace backstage.Controllers
                 { "merchant_id", merchant_id.ToString() },
                 { "user_id", user_id.ToString() }
             };
-            var result6 = await _callApi.CallAPI(url, apiData4, httpMethod);
-            if (!result6.IsSuccess)
+            var accessResult = await _callApi.CallAPI(url, accessData, httpMethod);
+            if (!accessResult.IsSuccess)
             {
                 string msg = string.Empty;
                 switch (_currentLanguage)
@@ -922,46 +917,38 @@ namespace backstage.Controllers
 
 
             //加入vault_fields set
-            FieldsResponse fieldsResponse = new FieldsResponse();
             url = _config["IP"] + "/v2/vault";
             httpMethod = HttpMethod.Post;
-            Dictionary<string, string> apiData6;
+            Dictionary<string, string> fieldUsersData;
 
 
             try
             {
                 // 将逗号分隔的字符串转换为整数数组
-                int[] masks = form["allow_masks"]
-                    .ToString()
-                    .Split(',')
-                    .Select(int.Parse) // 使用LINQ的Select方法将每个字符串转换为整数
-                    .ToArray(); // 将结果转换为整数数组
-
-                string masks1 = form["allow_masks"].ToString();
-                int[] masks2 = Array.ConvertAll(masks1.Split(','), int.Parse);
+                int[] masks = Array.ConvertAll(form["allow_masks"].ToString().Split(','), int.Parse);
 
 
 
 
 
-                var ma = new[] {
+                var fieldUsers = new[] {
                         new { act = "ADD", user_id, field_id,
                         allow_decrypt = Convert.ToInt32(form["allow_decrypt"].ToString()),
                         allow_new = Convert.ToInt32(form["allow_new"].ToString()),
                         allow_update = Convert.ToInt32(form["allow_update"].ToString()),
                         allow_del = Convert.ToInt32(form["allow_del"].ToString()),
-                        allow_masks = masks2,
+                        allow_masks = masks,
                         default_mask_id = Convert.ToInt32(form["default_mask_id"]) }
                     };
 
 
                 
-                apiData6 = new Dictionary<string, string>
+                fieldUsersData = new Dictionary<string, string>
                 {
                     { "id", vault_id.ToString() },
                     { "info", "USERS" },
                     { "Merchant_id", merchant_id.ToString() },
-                    { "data", JsonConvert.SerializeObject(ma) }
+                    { "data", JsonConvert.SerializeObject(fieldUsers) }
                 };
             }
             catch (Exception ex)
@@ -972,10 +959,10 @@ namespace backstage.Controllers
 
             }
 
-            var result8 = await _callApi.CallAPI(url, apiData6, httpMethod);
-            if (result8.IsSuccess)
+            var fieldUsersResult = await _callApi.CallAPI(url, fieldUsersData, httpMethod);
+            if (fieldUsersResult.IsSuccess)
             {
-                Response Response = JsonConvert.DeserializeObject<Response>(result8.Data.ToString());
+                Response Response = JsonConvert.DeserializeObject<Response>(fieldUsersResult.Data.ToString());
                 if (Response.r != 0)
                 {
                     string msg = string.Empty;
@@ -1035,7 +1022,7 @@ namespace backstage.Controllers
                     break;
             }
             result.IsSuccess = false;
-            result.Message = msg2 + result8.Data.ToString();
+            result.Message = msg2 + fieldUsersResult.Data.ToString();
             return result;
 
         }
@@ -1052,18 +1039,18 @@ namespace backstage.Controllers
 
 
 
-            string token = User.FindFirstValue("token"); ;
+            string token = User.FindFirstValue("token");
             var url = _config["IP"] + "/v2/vault";
             HttpMethod httpMethod = HttpMethod.Post;
 
-            var u = new[] {
+            var fieldUsers = new[] {
                     new { act = "DEL", user_id, field_id }
                 };
 
             var apiData = new Dictionary<string, string>
             {
                 { "id", vault_id.ToString() },
-                { "data", JsonConvert.SerializeObject(u) },
+                { "data", JsonConvert.SerializeObject(fieldUsers) },
                 { "info", "USERS" },
                 { "Merchant_id", Merchant_id.ToString() }
             };
@@ -1205,7 +1192,7 @@ namespace backstage.Controllers
 
                 HttpMethod httpMethod = HttpMethod.Post;
                 string token = User.FindFirstValue("token");
-                var a = new[] {
+                var fields = new[] {
                         new { act = "ADD", name = FieldForCreate.name, desc = FieldForCreate.name,
                         FieldForCreate.format_exp, enabled = true }
                     };
@@ -1216,7 +1203,7 @@ namespace backstage.Controllers
                     { "Merchant_id", FieldForCreate.merchant_id.ToString() },
                     { "info", "FIELDS" },
                     { "id", FieldForCreate.vault_id.ToString() },
-                    { "data", JsonConvert.SerializeObject(a) }
+                    { "data", JsonConvert.SerializeObject(fields) }
                 };
 
 
@@ -1324,7 +1311,7 @@ namespace backstage.Controllers
                 {
                     act = "MOD";
                 }
-                var a = new[] {
+                var masks = new[] {
                         new { act, field_id = Convert.ToInt32(form["field_id"]),
                         name = form["name"].ToString(),
                         type = Convert.ToInt32(form["type"]),
@@ -1335,13 +1322,12 @@ namespace backstage.Controllers
                     };
 
 
-                string name = form["name"];
                 var apiData = new Dictionary<string, string>
                 {
                     { "Merchant_id", form["merchant_id"] },
                     { "info", "MASKS" },
                     { "id", form["vault_id"] },
-                    { "data", JsonConvert.SerializeObject(a) }
+                    { "data", JsonConvert.SerializeObject(masks) }
                 };
 
 
@@ -1435,7 +1421,7 @@ namespace backstage.Controllers
             HttpMethod httpMethod = HttpMethod.Post;
 
 
-            var a = new[] {
+            var masks = new[] {
                     new { act = "DEL", id = mask_id }
                 };
             var apiData = new Dictionary<string, string>
@@ -1443,7 +1429,7 @@ namespace backstage.Controllers
                 { "id", vault_id.ToString() },
                 { "Merchant_id", merchant_id.ToString() },
                 { "info", "MASKS" },
-                { "data", JsonConvert.SerializeObject(a) }
+                { "data", JsonConvert.SerializeObject(masks) }
             };
 
 
@@ -1529,18 +1515,18 @@ namespace backstage.Controllers
             };
 
 
-            var response = await _callApi.CallAPI(url, apiData, httpMethod);
+            var vaultsResult = await _callApi.CallAPI(url, apiData, httpMethod);
 
-            if (response.IsSuccess)
+            if (vaultsResult.IsSuccess)
             {
-                TokenVaultResponse Response = JsonConvert.DeserializeObject<TokenVaultResponse>(response.Data.ToString());
+                TokenVaultResponse Response = JsonConvert.DeserializeObject<TokenVaultResponse>(vaultsResult.Data.ToString());
                 if (Response.r == 0)
                 {
 
                     
                     if (Response.info.Count > 0)
                     {
-                        IOrderedEnumerable<TokenVault.TokenVault> o = Response.info.Where(a => a.enabled == 1).OrderBy(a => a.vault_id);
+                        IOrderedEnumerable<TokenVault.TokenVault> enabledVaults = Response.info.Where(a => a.enabled == 1).OrderBy(a => a.vault_id);
                         string htmlResult = string.Empty;
                         string strEnableStatus = string.Empty;
                         string strPermission = string.Empty;
@@ -1584,9 +1570,9 @@ namespace backstage.Controllers
                         }
 
 
-                        foreach (var tt in o)
+                        foreach (var vault in enabledVaults)
                         {
-                            if (tt.enabled == 1)
+                            if (vault.enabled == 1)
                             {
                                 strDisable = _currentLanguage switch
                                 {
@@ -1599,28 +1585,28 @@ namespace backstage.Controllers
                                 strEnableStatus = strDisable;
                             }
 
-                            string encodedName = System.Net.WebUtility.HtmlEncode(tt.name);
-                            string encodedDesc = System.Net.WebUtility.HtmlEncode(tt.desc);
+                            string encodedName = System.Net.WebUtility.HtmlEncode(vault.name);
+                            string encodedDesc = System.Net.WebUtility.HtmlEncode(vault.desc);
  
 
 
                             string result = $@"<tr class=""expense-color"">
-										<td><a asp-action=""Detail"" asp-route-Id=""{tt.vault_id}""> {tt.vault_id}</a></td>
-										<td class=""tokenVaultRow"" data-merchantid=""{merchantId}""  data-vaultid=""{tt.vault_id}"" >{encodedName}</td>
+										<td><a asp-action=""Detail"" asp-route-Id=""{vault.vault_id}""> {vault.vault_id}</a></td>
+										<td class=""tokenVaultRow"" data-merchantid=""{merchantId}""  data-vaultid=""{vault.vault_id}"" >{encodedName}</td>
 										<td>{encodedDesc}</td>
-										<td>{tt.type}</td>
-										<td>{tt.created}</td>
+										<td>{vault.type}</td>
+										<td>{vault.created}</td>
                                         <td>{strEnableStatus}</td>
                                           <td>
-                                            <button class=""btn btnPermission btn-sm permissionBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{tt.vault_id}"">{strPermission}</button>
-                                            <button class=""btn btnPermission btn-sm fieldsBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{tt.vault_id}"" >{strField}</button>
-                                            <button class=""btn btnPermission btn-sm backupBtn"" data-toggle=""modal"" data-target=""#backup-modal"" data-merchant_id=""{merchantId}"" data-vault_id=""{tt.vault_id}"" data-vault_name=""{encodedName}"">{strBackup}</button>
-				                            <button class=""btn btnPermission btn-sm restituteBtn"" data-toggle=""modal"" data-target=""#restitute-modal"" data-merchant_id=""{merchantId}"" data-vault_id=""{tt.vault_id}"" >{strRestore}</button>
+                                            <button class=""btn btnPermission btn-sm permissionBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{vault.vault_id}"">{strPermission}</button>
+                                            <button class=""btn btnPermission btn-sm fieldsBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{vault.vault_id}"" >{strField}</button>
+                                            <button class=""btn btnPermission btn-sm backupBtn"" data-toggle=""modal"" data-target=""#backup-modal"" data-merchant_id=""{merchantId}"" data-vault_id=""{vault.vault_id}"" data-vault_name=""{encodedName}"">{strBackup}</button>
+				                            <button class=""btn btnPermission btn-sm restituteBtn"" data-toggle=""modal"" data-target=""#restitute-modal"" data-merchant_id=""{merchantId}"" data-vault_id=""{vault.vault_id}"" >{strRestore}</button>
                                           </td>
-										<td>{tt.tokenCount}</td>
-										<td>{tt.userCount}</td>
+										<td>{vault.tokenCount}</td>
+										<td>{vault.userCount}</td>
 									    <td>
-										    <a class=""delVaultBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{tt.vault_id}"" data-toggle=""modal"" data-target=""#delModal"" title=""Delete"">
+										    <a class=""delVaultBtn"" data-merchant_id=""{merchantId}"" data-vault_id=""{vault.vault_id}"" data-toggle=""modal"" data-target=""#delModal"" title=""Delete"">
 											    <i class=""fa-solid fa-trash-can""></i>
 										    </a>
 									    </td>
@@ -1740,7 +1726,7 @@ namespace backstage.Controllers
         public async Task<IActionResult> Edit(int id, backstage.Models.TokenVault.TokenVault tokenVault)
         {
             string msg = string.Empty;
-            string token = User.FindFirstValue("token"); ;
+            string token = User.FindFirstValue("token");
 
             var url = _config["IP"] + "/v2/vault/get";
             var httpMethod = HttpMethod.Post;
@@ -1753,12 +1739,12 @@ namespace backstage.Controllers
 
             if (result.IsSuccess)
             {
-                TokenVaultResponse serResponse1 = JsonConvert.DeserializeObject<TokenVaultResponse>(result.Data.ToString());
-                if (serResponse1.info != null)
+                TokenVaultResponse vaultsResponse = JsonConvert.DeserializeObject<TokenVaultResponse>(result.Data.ToString());
+                if (vaultsResponse.info != null)
                 {
-                    TokenVault.TokenVault OldtokenVault = serResponse1.info.Where(x => x.vault_id == id).FirstOrDefault();
+                    TokenVault.TokenVault oldTokenVault = vaultsResponse.info.Where(x => x.vault_id == id).FirstOrDefault();
 
-                    if (OldtokenVault != null)
+                    if (oldTokenVault != null)
                     {
                         if (string.IsNullOrEmpty(tokenVault.name))
                         {
@@ -1778,7 +1764,7 @@ namespace backstage.Controllers
                         }
                         else
                         {
-                            TokenVault.TokenVault checkName = serResponse1.info.Where(x => x.vault_id != id && x.name == tokenVault.name).FirstOrDefault();
+                            TokenVault.TokenVault checkName = vaultsResponse.info.Where(x => x.vault_id != id && x.name == tokenVault.name).FirstOrDefault();
                             if (checkName != null)
                             {
                                 switch (_currentLanguage)
@@ -1824,18 +1810,18 @@ namespace backstage.Controllers
 
 
 
-                        OldtokenVault.name = tokenVault.name.Trim();
-                        OldtokenVault.desc = tokenVault.desc;
-                        OldtokenVault.merchant_id = tokenVault.merchant_id;
+                        oldTokenVault.name = tokenVault.name.Trim();
+                        oldTokenVault.desc = tokenVault.desc;
+                        oldTokenVault.merchant_id = tokenVault.merchant_id;
 
                         url = _config["IP"] + "/v2/vault";
-                        var reqInfo = new { OldtokenVault.name, OldtokenVault.desc, OldtokenVault.type, OldtokenVault.enabled };
+                        var reqInfo = new { oldTokenVault.name, oldTokenVault.desc, oldTokenVault.type, oldTokenVault.enabled };
                         apiData = new Dictionary<string, string>
                         {
                             { "token", token },
                             { "info", "INFO" },
-                            { "id", OldtokenVault.vault_id.ToString() },
-                            { "Merchant_id", OldtokenVault.merchant_id.ToString() },
+                            { "id", oldTokenVault.vault_id.ToString() },
+                            { "Merchant_id", oldTokenVault.merchant_id.ToString() },
                             { "data", JsonConvert.SerializeObject(reqInfo) }
                         };
                         var result1 = await _callApi.CallAPI(url, apiData, httpMethod);
@@ -2039,12 +2025,12 @@ namespace backstage.Controllers
                     { "info", "INFO" }
                 };
 
-            var Response1 = await _callApi.CallAPI(url, apiData, httpMethod);
-            if (Response1.IsSuccess)
+            var infoResult = await _callApi.CallAPI(url, apiData, httpMethod);
+            if (infoResult.IsSuccess)
             {
                 try
                 {
-                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(Response1.Data.ToString());
+                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(infoResult.Data.ToString());
                     if (res.r == 0)
                     {
                         List<TokenVault.TokenVault> tokenVaults = JsonConvert.DeserializeObject <List<TokenVault.TokenVault>>(res.info.ToString());
@@ -2071,7 +2057,7 @@ namespace backstage.Controllers
             {
 
                 result.IsSuccess = false;
-                result.Message = Response1.Message;
+                result.Message = infoResult.Message;
                 return result;
             }
 
@@ -2085,13 +2071,13 @@ namespace backstage.Controllers
                     { "merchant_id", merchant_id.ToString() }
                 };
 
-            var Response = await _callApi.CallAPI(url, apiData, httpMethod);
+            var backupResult = await _callApi.CallAPI(url, apiData, httpMethod);
 
-            if (Response.IsSuccess)
+            if (backupResult.IsSuccess)
             {
                 try
                 {
-                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(Response.Data.ToString());
+                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(backupResult.Data.ToString());
                     if (res.r == 0)
                     {
                         string msgStr = JsonConvert.SerializeObject(res.d);
@@ -2121,7 +2107,7 @@ namespace backstage.Controllers
             {
 
                 result.IsSuccess = false;
-                result.Message = Response.Message;
+                result.Message = backupResult.Message;
                 return result;
             }
         }
@@ -2146,13 +2132,13 @@ namespace backstage.Controllers
                     { "data", json }
                 };
 
-            var Response = await _callApi.CallAPI(url, apiData, httpMethod);
+            var restituteResult = await _callApi.CallAPI(url, apiData, httpMethod);
 
-            if (Response.IsSuccess)
+            if (restituteResult.IsSuccess)
             {
                 try
                 {
-                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(Response.Data.ToString());
+                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(restituteResult.Data.ToString());
                     if (res.r == 0)
                     {
                         result.IsSuccess = true;
@@ -2196,7 +2182,7 @@ namespace backstage.Controllers
             var url = _config["IP"] + "/v2/vault";
             HttpMethod httpMethod = HttpMethod.Post;
 
-            var u = new[] {
+            var fields = new[] {
                     new { act = "DEL", id = field_id }
                 };
 
@@ -2206,7 +2192,7 @@ namespace backstage.Controllers
                 { "info", "FIELDS" },
                 { "id", vault_id.ToString() },
                 { "Merchant_id", merchant_id.ToString() },
-                { "data", JsonConvert.SerializeObject(u) }
+                { "data", JsonConvert.SerializeObject(fields) }
             };
 
             var result1 = await _callApi.CallAPI(url, apiData, httpMethod);
@@ -2303,13 +2289,13 @@ namespace backstage.Controllers
                     { "info", "INFO" }
                 };
 
-            var Response = await _callApi.CallAPI(url, apiData, httpMethod);
-            if (Response.IsSuccess)
+            var infoResult = await _callApi.CallAPI(url, apiData, httpMethod);
+            if (infoResult.IsSuccess)
             {
 
                 try
                 {
-                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(Response.Data.ToString());
+                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(infoResult.Data.ToString());
                     if (res.r == 0)
                     {
 
@@ -2338,7 +2324,7 @@ namespace backstage.Controllers
             else
             {
                 result.IsSuccess = false;
-                result.Message = Response.Message;
+                result.Message = infoResult.Message;
                 return result;
 
             }
@@ -2348,21 +2334,21 @@ namespace backstage.Controllers
             url = _config["IP"] + "/v2/vault";
 
             long unixTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var a = new { name = tokenVault.name+"_DeleteOn"+ unixTimestamp.ToString(), desc = tokenVault.desc ?? "", tokenVault.type, enabled = 0 };
+            var reqInfo = new { name = tokenVault.name+"_DeleteOn"+ unixTimestamp.ToString(), desc = tokenVault.desc ?? "", tokenVault.type, enabled = 0 };
             apiData =new  Dictionary<string, string>
                 {
                     { "Merchant_id", merchant_id.ToString() },
                     { "id", vault_id.ToString() },
                     { "info", "INFO" },
-                    { "data", JsonConvert.SerializeObject(a) }
+                    { "data", JsonConvert.SerializeObject(reqInfo) }
                 };
 
-            var Response1 = await _callApi.CallAPI(url, apiData, httpMethod);
-            if (Response1.IsSuccess)
+            var updateResult = await _callApi.CallAPI(url, apiData, httpMethod);
+            if (updateResult.IsSuccess)
             {
                 try
                 {
-                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(Response1.Data.ToString());
+                    TokenVault_management.Models.Response res = JsonConvert.DeserializeObject<TokenVault_management.Models.Response>(updateResult.Data.ToString());
                     if (res.r == 0)
                     {
                         switch (_currentLanguage)
@@ -2400,7 +2386,7 @@ namespace backstage.Controllers
             else
             {
                 result.IsSuccess = false;
-                result.Message = Response1.Message;
+                result.Message = updateResult.Message;
                 return result;
 
             }
